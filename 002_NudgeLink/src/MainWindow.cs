@@ -850,11 +850,14 @@ namespace NudgeLink
             OpenChat(DemoId, "Demo · Αποθήκη");
         }
 
-        async Task SendDemoChat(string text)
+        public async Task SendDemoChat(string text, string file)
         {
             text = Wire.Clean(text, 2000);
-            if (text.Length == 0) return;
+            if (text.Length == 0 && string.IsNullOrEmpty(file)) return;
             ChatMessage m = new ChatMessage { Id = Guid.NewGuid().ToString(), PeerId = DemoId, PeerName = "Demo · Αποθήκη", Outgoing = true, Text = text, Time = DateTime.UtcNow, State = "sending" };
+            // A picked file is copied into the demo part of the attachments folder, which
+            // CleanupDemo empties at exit.
+            if (!string.IsNullOrEmpty(file)) { m.AttachmentPath = AttachmentFiles.CopyForDemo(file); m.FileName = Path.GetFileName(m.AttachmentPath); m.FileSize = new FileInfo(m.AttachmentPath).Length; }
             demoMessages.Add(m);
             RefreshChat(DemoId);
             // Simulated delivery steps. Each await is followed by an exit check, because the
@@ -928,6 +931,7 @@ namespace NudgeLink
             // Re-read after the dialog, since the settings window can change the sound flags.
             NotificationAudio.ChatEnabled = settings.ChatSound;
             NotificationAudio.NudgeEnabled = settings.NudgeSound;
+            SaveSound();
         }
 
         void ShowChatNotification(string id, string sender, string text)

@@ -184,11 +184,13 @@ class ChatWindow : Frame {
         if (searchPanel.Visible) searchCount.Text = transcript.MatchCount + " μηνύματα";
     }
     async Task Send() {
-        // Demo chats have no peer to send to, so sending is silently ignored.
-        if (working || main.IsDemoChat(peerId)) return;
+        if (working) return;
         string text = input.Text.Trim(); string file = pendingFile;
         if (text.Length > MainWindow.MaxMessageLength) throw new InvalidOperationException("Το μήνυμα είναι μεγαλύτερο από 4.000 χαρακτήρες.");
         if (text.Length == 0 && string.IsNullOrEmpty(file)) throw new InvalidOperationException("Γράψε ένα μήνυμα ή επέλεξε αρχείο.");
+        // The demo chat has no peer: SendDemoChat answers locally. The input clears unless the
+        // file copy failed at once, so nothing typed is lost.
+        if (main.IsDemoChat(peerId)) { Task demo = main.SendDemoChat(text, file); if (!demo.IsFaulted) { input.Clear(); pendingFile = null; pending.Visible = removeFile.Visible = false; } await demo; return; }
         Peer live = main.ChatPeer(peerId);
         bool retry = false;
         if (live == null || !live.SupportsChat || (!string.IsNullOrEmpty(file) && !live.SupportsFiles)) {

@@ -166,9 +166,9 @@ internal class UpdateWindow:NudgeLink.Frame{
   // The working flag and the disabled controls keep installs to one at a time. Locking the address
   // stops TextChanged from clearing available midway.
   if(working)return;working=true;apply.Enabled=false;check.Enabled=false;address.Enabled=false;
-  // The order matters: install runs only after Launch has verified the candidate and started the
-  // helper.
-  try{string directory=await NudgeLink.UpdateClient.Download(available,new Progress<int>(ShowProgress),cancel.Token);NudgeLink.UpdateClient.Launch(directory);install(Path.Combine(directory,"candidate.exe"));}
+  // install gets the job directory: it checks that nothing is pending, and only then Launch
+  // verifies the candidate again and starts the helper, once.
+  try{string directory=await NudgeLink.UpdateClient.Download(available,new Progress<int>(ShowProgress),cancel.Token);install(directory);}
   catch(Exception ex){state.Text=ex.Message;}
   finally{working=false;check.Enabled=true;address.Enabled=true;apply.Enabled=available!=null&&canInstall();}
  }
