@@ -27,6 +27,12 @@ class Frame:Form{
  /// </summary>
  protected override void OnPaint(PaintEventArgs e){base.OnPaint(e);using var pen=new Pen(Theme.Border);e.Graphics.SmoothingMode=SmoothingMode.AntiAlias;using(var path=Theme.Round(new Rectangle(0,0,ClientSize.Width-1,ClientSize.Height-1),10))e.Graphics.DrawPath(pen,path);e.Graphics.DrawLine(pen,0,CaptionHeight,Width,CaptionHeight);Theme.Link(e.Graphics,new Rectangle(12,7,24,24),Theme.Teal);}
  /// <summary>
+ /// Mono's DrawToBitmap paints the control alone, so there each child is drawn in turn at its
+ /// offset, last first as the z-order puts it; on Windows base already includes the children.
+ /// </summary>
+ public new void DrawToBitmap(Bitmap bitmap,Rectangle target){base.DrawToBitmap(bitmap,target);if(System.Type.GetType("Mono.Runtime")!=null)DrawChildren(this,bitmap,target.Location);}
+ static void DrawChildren(Control parent,Bitmap target,Point at){for(int i=parent.Controls.Count-1;i>=0;i--){var c=parent.Controls[i];if(!c.Visible||c.Width<1||c.Height<1)continue;var p=new Point(at.X+c.Left,at.Y+c.Top);using(var b=new Bitmap(c.Width,c.Height)){c.DrawToBitmap(b,new Rectangle(Point.Empty,b.Size));using(var g=Graphics.FromImage(target))g.DrawImageUnscaled(b,p);}DrawChildren(c,target,p);}}
+ /// <summary>
  /// The icon is cleared before disposal, so the form never holds a disposed icon.
  /// </summary>
  protected override void Dispose(bool disposing){if(disposing&&Icon!=null){var old=Icon;Icon=null;old.Dispose();}base.Dispose(disposing);}

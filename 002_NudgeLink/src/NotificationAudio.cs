@@ -35,8 +35,10 @@ namespace NudgeLink {
                     if (chat) player = chatPlayer ?? (chatPlayer = Player(Wave(new[] { (988.0, 0, 160) })));
                     else player = nudgePlayer ?? (nudgePlayer = Player(Wave(new[] { (784.0, 0, 260), (1047.0, 130, 320) })));
                 }
+                // Without a sound device Mono's PlaySync never returns and spins; the longest sound
+                // is 450 ms, so a stop after 2 s cuts nothing real short.
                 ThreadPool.QueueUserWorkItem(delegate {
-                    try { player.PlaySync(); } catch { } finally { Volatile.Write(ref playing, 0); }
+                    try { using (new Timer(_ => Stop(player), null, 2000, Timeout.Infinite)) player.PlaySync(); } catch { } finally { Volatile.Write(ref playing, 0); }
                 });
             } catch { Volatile.Write(ref playing, 0); }
         }

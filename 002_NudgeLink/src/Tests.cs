@@ -129,6 +129,7 @@ namespace NudgeLink {
     else Pass("Conflict rollback path unavailable because secondary test key is occupied");
     manager.Clear(); Assert(manager.Count==0,"unregister"); competitor.Clear(); competitor.Apply(new[]{available}); Assert(competitor.Count==1,"released key reusable"); Pass("Unregister releases key for reuse by another window");
    }
+   ChatAndFiles(); History(); NamesAndLayout(); UpdateRefusals(); Startup();
    return "NudgeLink 0.2 — automated checks\r\n"+string.Join("\r\n",log.ToArray())+"\r\n";
   }
  }
