@@ -14,7 +14,7 @@ namespace NudgeLink {
     /// offers open, save and show in folder, and a click on a failed or unknown outgoing bubble
     /// asks for a retry.
     /// </summary>
-    internal class BubbleTranscript : Control {
+    internal class BubbleTranscript : Control, IMessageFilter {
         // The same flags measure and draw, so the wrapped height in the layout is the height drawn.
         private const TextFormatFlags BodyFlags = TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl | TextFormatFlags.NoPrefix;
         private ChatMessage[] messages = new ChatMessage[0];
@@ -200,11 +200,29 @@ namespace NudgeLink {
             return placements.FirstOrDefault(p => p.Message != null && p.Bounds.Contains(at));
         }
 
-        protected override void OnMouseWheel(MouseEventArgs e) {
-            base.OnMouseWheel(e);
-            // One notch (120) moves 60 px at 96 DPI, three 20 px lines; touchpads send smaller
-            // deltas and move proportionally.
-            offset = ScrollGeometry.Clamp(offset - e.Delta * (int)(60 * scale) / 120, content, ClientSize.Height);
+        // The wheel message goes to the focused control (the message box) under Mono and with
+        // Windows' "scroll inactive windows" off, so it is taken from the queue whenever the
+        // pointer is over the transcript.
+        protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); Application.AddMessageFilter(this); }
+        protected override void OnHandleDestroyed(EventArgs e) { Application.RemoveMessageFilter(this); base.OnHandleDestroyed(e); }
+
+        public bool PreFilterMessage(ref Message m) {
+            // 0x020A is WM_MOUSEWHEEL; the high word of wParam is the signed delta. Only wheel
+            // messages meant for a control of this window are taken, so another window above the
+            // transcript keeps its own; Mono sends one with no window when nothing has the focus.
+            if (m.Msg != 0x020A || !Visible || !ClientRectangle.Contains(PointToClient(MousePosition))) return false;
+            Control target = Control.FromChildHandle(m.HWnd);
+            if (m.HWnd != IntPtr.Zero && (target == null || target.FindForm() != FindForm())) return false;
+            Scroll((short)((long)m.WParam >> 16));
+            return true;
+        }
+
+        /// <summary>
+        /// One notch (120) moves 60 px at 96 DPI, three 20 px lines; touchpads send smaller
+        /// deltas and move proportionally.
+        /// </summary>
+        private void Scroll(int delta) {
+            offset = ScrollGeometry.Clamp(offset - delta * (int)(60 * scale) / 120, content, ClientSize.Height);
             Invalidate();
         }
 

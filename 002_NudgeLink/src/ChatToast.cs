@@ -34,7 +34,8 @@ class UnreadBadge:Form{
  /// </summary>
  public UnreadBadge(){FormBorderStyle=FormBorderStyle.None;ShowInTaskbar=false;ShowIcon=false;TopMost=true;StartPosition=FormStartPosition.Manual;BackColor=Theme.Background;ForeColor=Theme.Text;Font=Theme.Font(10F);DoubleBuffered=true;AutoScaleMode=AutoScaleMode.Dpi;Text="NudgeLink";ClientSize=new Size(210,44);Cursor=Cursors.Hand;
   var home=new NLButton{HomeIcon=true,Quiet=true,Location=new Point(6,6),Size=new Size(32,32),AccessibleName="Άνοιγμα κύριας εφαρμογής",Cursor=Cursors.Default};home.Click+=(s,e)=>{var a=HomeRequested;if(a!=null)a();};
-  count=Theme.Label(String.Empty,76,0,128,44,10F,true);count.TextAlign=ContentAlignment.MiddleLeft;count.BackColor=Theme.Background;count.Cursor=Cursors.Hand;count.Click+=(s,e)=>Open();
+  // The label stays 2 px inside the edges and clear of the right corner, so the outline shows.
+  count=Theme.Label(String.Empty,76,2,124,40,10F,true);count.TextAlign=ContentAlignment.MiddleLeft;count.BackColor=Theme.Background;count.Cursor=Cursors.Hand;count.Click+=(s,e)=>Open();
   Controls.AddRange(new Control[]{home,count});
  }
  /// <summary>

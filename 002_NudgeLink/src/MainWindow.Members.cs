@@ -188,27 +188,17 @@ namespace NudgeLink
         {
             Node target = node;
             Delivery prepared = m.Delivery();
-            prepared.Created = DateTime.UtcNow;
-            prepared.Updated = DateTime.Now;
             Action<int> report = progress == null ? null : new Action<int>(delegate(int percent) { Post(delegate { progress(percent); }); });
+            Delivery d;
             chatBusy++;
             try
             {
-                Delivery d = await Task.Run(delegate
+                d = await Task.Run(delegate
                 {
                     return m.AttachmentPath == null
                         ? target.SendChat(p, m.Text, prepared)
                         : target.SendAttachment(p, m.AttachmentPath, m.Text, prepared, report);
                 });
-                // Normally OnDelivery has stored this already; this covers a dropped post.
-                if (m.SupportsReceipt != d.SupportsRead || (m.State != "read" && m.State != d.State))
-                {
-                    m.SupportsReceipt = d.SupportsRead;
-                    if (m.State != "read") m.State = d.State;
-                    m.Updated = DateTime.UtcNow;
-                    chatStore.Save(m);
-                    RefreshChat(m.PeerId);
-                }
             }
             catch
             {
@@ -220,6 +210,15 @@ namespace NudgeLink
                 throw;
             }
             finally { chatBusy--; }
+            // Normally OnDelivery has stored this already; this covers a post dropped at exit.
+            if (m.SupportsReceipt != d.SupportsRead || (m.State != "read" && m.State != d.State))
+            {
+                m.SupportsReceipt = d.SupportsRead;
+                if (m.State != "read") m.State = d.State;
+                m.Updated = DateTime.UtcNow;
+                chatStore.Save(m);
+                RefreshChat(m.PeerId);
+            }
         }
     }
 }
