@@ -35,7 +35,7 @@ namespace NudgeLink {
    try{tcp=new TcpListener(IPAddress.Any,tcpPort);tcp.Start(16);udp=new UdpClient();udp.ExclusiveAddressUse=true;udp.Client.Bind(new IPEndPoint(IPAddress.Any,udpPort));udp.EnableBroadcast=true;}
    catch{if(tcp!=null)tcp.Stop();if(udp!=null)udp.Close();rsa.Dispose();throw;}
    // Mono makes the 2048-bit key only at its first use, seconds later, inside a handshake whose
-   // sender waits 5 s; like Windows' provider it is made here, before anyone can connect.
+   // sender waits 5 s; like Windows' provider it is made here, before any connection is handled.
    rsa.ToXmlString(false);Task.Run(ReceiveDiscovery);Task.Run(Accept);
    // First run after 100 ms, then every 4 s. Errors are swallowed so the timer keeps running.
    timer=new Timer(A=>{try{if(!stopped){if(announce)Announce();Expire();}}catch(Exception){}},null,100,4000);
