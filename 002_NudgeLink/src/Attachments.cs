@@ -4,7 +4,6 @@ using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -60,14 +59,12 @@ namespace NudgeLink
         }
 
         /// <summary>
-        /// SHA-256 of the file as 64 lowercase hex digits; AttachmentWire compares it ignoring
-        /// case. Others may keep reading the file meanwhile.
+        /// SHA-256 of the file as 64 lowercase hex digits, the form updates are checked with;
+        /// AttachmentWire compares it ignoring case.
         /// </summary>
         public static string Hash(string path)
         {
-            using (FileStream f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
-            using (SHA256 h = SHA256.Create())
-                return string.Concat(h.ComputeHash(f).Select(x => x.ToString("x2")));
+            return UpdateContract.Hash(path);
         }
 
         private static readonly NumberFormatInfo Greek = new NumberFormatInfo { NumberDecimalSeparator = "," };

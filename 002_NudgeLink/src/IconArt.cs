@@ -8,17 +8,7 @@ namespace NudgeLink {
         /// and muted only affects "speaker".
         /// </summary>
         public static void Draw(Graphics g, Rectangle bounds, string kind, Color color, bool muted = false) {
-            // Saving and restoring the state keeps the transform and smoothing mode from leaking
-            // into the caller's later drawing.
-            GraphicsState state = g.Save();
-            g.TranslateTransform(bounds.X, bounds.Y);
-            // The 1.55 pen width scales too: 48x48 bounds give a factor of 2 and a stroke about
-            // 3.1 pixels wide.
-            g.ScaleTransform(bounds.Width / 24.0f, bounds.Height / 24.0f);
-            g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (Pen pen = new Pen(color, 1.55f)) {
-                pen.StartCap = pen.EndCap = LineCap.Round;
-                pen.LineJoin = LineJoin.Round;
+            Stroke(g, bounds, color, delegate(Pen pen) {
                 if (kind == "chat") {
                     g.DrawLines(pen, new PointF[] { new PointF(4, 4), new PointF(20, 4), new PointF(20, 16), new PointF(11, 16), new PointF(5, 21), new PointF(5, 16), new PointF(4, 16), new PointF(4, 4) });
                 } else if (kind == "keyboard") {
@@ -56,6 +46,26 @@ namespace NudgeLink {
                     g.DrawLine(pen, 4, 18, 20, 18); g.DrawArc(pen, 10, 18, 4, 4, 0, 180);
                     g.DrawLine(pen, 12, 2, 12, 4);
                 }
+            });
+        }
+
+        /// <summary>
+        /// Runs draw with a round-capped pen on the 24x24 grid scaled to bounds; NLButton draws
+        /// its home, gear and refresh icons through it too.
+        /// </summary>
+        public static void Stroke(Graphics g, Rectangle bounds, Color color, System.Action<Pen> draw) {
+            // Saving and restoring the state keeps the transform and smoothing mode from leaking
+            // into the caller's later drawing.
+            GraphicsState state = g.Save();
+            g.TranslateTransform(bounds.X, bounds.Y);
+            // The 1.55 pen width scales too: 48x48 bounds give a factor of 2 and a stroke about
+            // 3.1 pixels wide.
+            g.ScaleTransform(bounds.Width / 24.0f, bounds.Height / 24.0f);
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            using (Pen pen = new Pen(color, 1.55f)) {
+                pen.StartCap = pen.EndCap = LineCap.Round;
+                pen.LineJoin = LineJoin.Round;
+                draw(pen);
             }
             g.Restore(state);
         }
