@@ -154,9 +154,9 @@ namespace NudgeLink
             };
             connect.Click += delegate
             {
-                // Before connecting, the button joins; afterwards it switches between editing and
-                // saving the name.
-                if (node == null) { Join(); return; }
+                // Before connecting, the button joins (never in preview, which has no stores);
+                // afterwards it switches between editing and saving the name.
+                if (node == null) { if (!preview) Join(); return; }
                 if (!editingName)
                 {
                     editingName = true;
@@ -634,11 +634,12 @@ namespace NudgeLink
                     }
                     else
                     {
-                        // The same peer at the same index is replaced only when a shown field
-                        // changed.
+                        // The same peer at the same index is replaced only when a field that the
+                        // early return compares changed.
                         Peer current = (Peer)devices.Items[i];
                         if (current.Name != peer.Name || current.Machine != peer.Machine ||
-                            !current.Address.Equals(peer.Address) || current.Port != peer.Port)
+                            !current.Address.Equals(peer.Address) || current.Port != peer.Port ||
+                            current.SupportsChat != peer.SupportsChat || current.SupportsFiles != peer.SupportsFiles)
                             devices.Items[i] = peer;
                     }
                 }

@@ -201,8 +201,10 @@ class ChatWindow : Frame {
             if (!retry) return;
         }
         // Input and attachment are cleared before the await, and "working" blocks a second Enter
-        // from sending the same text again.
-        working = true; input.Clear(); pendingFile = null; pending.Visible = removeFile.Visible = false; send.Enabled = false; attachButton.Enabled = false;
+        // from sending the same text again. A retry resends the stored failed message, so it clears
+        // them only when they hold that message: new text or a new file stays for the next send.
+        ChatMessage failed = retry ? main.ChatHistory(peerId).LastOrDefault(x => x.Outgoing) : null;
+        working = true; if (!retry || failed.Text == Wire.Clean(text, 2000) && failed.AttachmentPath == file) { input.Clear(); pendingFile = null; pending.Visible = removeFile.Visible = false; } send.Enabled = false; attachButton.Enabled = false;
         ShowTransfer(0, true);
         // On failure the text and attachment are put back so nothing typed is lost. The exception
         // is rethrown for the caller to show.

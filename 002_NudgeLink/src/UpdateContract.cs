@@ -40,8 +40,9 @@ namespace NudgeLink {
   public static string Hash(string path){using(var file=File.OpenRead(path))using(var sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(file)).Replace("-",String.Empty).ToLowerInvariant();}
   /// <summary>
   /// Checks exact length and hash first. GetAssemblyName then throws for non-assemblies, and the
-  /// name and version must match exactly.
+  /// name and version must match exactly. An assembly version has four parts, so a manifest's
+  /// missing build or revision counts as 0: "0.9.0" matches 0.9.0.0.
   /// </summary>
-  public static void VerifyFile(UpdateManifest m,string path){Verify(m);if(new FileInfo(path).Length!=m.size||!String.Equals(Hash(path),m.sha256,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Το αρχείο ενημέρωσης είναι ελλιπές ή αλλοιωμένο.");AssemblyName name=AssemblyName.GetAssemblyName(path);if(name.Name!="NudgeLink"||name.Version!=new Version(m.version))throw new InvalidDataException("Το αρχείο δεν αντιστοιχεί στην έκδοση NudgeLink.");}
+  public static void VerifyFile(UpdateManifest m,string path){Verify(m);if(new FileInfo(path).Length!=m.size||!String.Equals(Hash(path),m.sha256,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Το αρχείο ενημέρωσης είναι ελλιπές ή αλλοιωμένο.");AssemblyName name=AssemblyName.GetAssemblyName(path);Version v=new Version(m.version);if(name.Name!="NudgeLink"||name.Version!=new Version(v.Major,v.Minor,Math.Max(v.Build,0),Math.Max(v.Revision,0)))throw new InvalidDataException("Το αρχείο δεν αντιστοιχεί στην έκδοση NudgeLink.");}
  }
 }

@@ -81,7 +81,7 @@ namespace NudgeLink {
   // that name in the job directory.
   using(var resource=Assembly.GetExecutingAssembly().GetManifestResourceStream("NudgeLink.Updater.exe")){if(resource==null)throw new IOException("Λείπει ο updater.");using(var output=File.Create(updater))resource.CopyTo(output);}
   // The quotes keep a directory path with spaces as one argument.
-  var start=new ProcessStartInfo(updater,"\""+directory+"\""){UseShellExecute=false,WorkingDirectory=directory};if(Process.Start(start)==null)throw new IOException("Δεν ξεκίνησε ο updater.");
+  var start=new ProcessStartInfo(updater,"\""+directory+"\""){UseShellExecute=false,WorkingDirectory=directory};using(var helper=Process.Start(start))if(helper==null)throw new IOException("Δεν ξεκίνησε ο updater.");
  }
  /// <summary>
  /// Writes "ready" only when the nonce matches job.json and the job's target is this executable,
@@ -156,8 +156,8 @@ internal class UpdateWindow:NudgeLink.Frame{
   if(String.IsNullOrEmpty(value)||!save(value)) return;
   NudgeLink.UpdateManifest result;
   try{result=await NudgeLink.UpdateClient.Check(value,cancel.Token);}catch(Exception ex){state.Text=ex.Message;return;}
-  // The window may have closed during the await.
-  if(IsDisposed||result.version==NudgeLink.UpdateContract.Current.ToString(3))return;
+  // The window may have closed, or the address changed, during the await.
+  if(IsDisposed||address.Text.Trim()!=value||result.version==NudgeLink.UpdateContract.Current.ToString(3))return;
   // An update is offered only if it is strictly newer than the installed version.
   if(new Version(result.version)<=NudgeLink.UpdateContract.Current)return;
   available=result;state.Text="Διαθέσιμη έκδοση "+available.version;apply.Enabled=canInstall();

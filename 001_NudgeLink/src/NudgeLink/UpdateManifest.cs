@@ -109,7 +109,10 @@ namespace NudgeLink
             if (file.Length != m.size || !String.Equals(Hash(path), m.sha256, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Το αρχείο ενημέρωσης είναι ελλιπές ή αλλοιωμένο.");
             var name = AssemblyName.GetAssemblyName(path);
-            if (name.Name != "NudgeLink" || name.Version != new Version(m.version))
+            // An assembly version has four parts, so a missing build or revision counts as 0:
+            // "0.9.0" matches 0.9.0.0.
+            var v = new Version(m.version);
+            if (name.Name != "NudgeLink" || name.Version != new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0)))
                 throw new InvalidDataException("Το αρχείο δεν αντιστοιχεί στην έκδοση NudgeLink.");
         }
     }
