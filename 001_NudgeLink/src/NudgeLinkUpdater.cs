@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -29,8 +30,9 @@ class NudgeLinkUpdater
     {
         try
         {
-            // If no process has this id, the parent has already exited, and that ArgumentException
-            // is ignored.
+            // If no process has this id, or it exits before its start time is read, the parent has
+            // already exited, and that ArgumentException, InvalidOperationException or
+            // Win32Exception is ignored.
             using (var parent = Process.GetProcessById(job.ParentId))
             {
                 // A different start time means the id was reused by another process, so the parent
@@ -40,6 +42,8 @@ class NudgeLinkUpdater
             }
         }
         catch (ArgumentException) { }
+        catch (InvalidOperationException) { }
+        catch (Win32Exception) { }
     }
 
     internal static void ValidateJob(UpdateJob job)
@@ -99,7 +103,12 @@ class NudgeLinkUpdater
             {
                 if (child.HasExited) throw new IOException("Η νέα έκδοση έκλεισε κατά την εκκίνηση.");
                 string ready = Path.Combine(jobDir, "ready");
-                if (File.Exists(ready) && UpdatePaths.ReadSmall(ready).Trim() == job.Nonce)
+                // While the new instance is still writing the file, reading it fails with a
+                // sharing violation; the next poll reads it again.
+                string written = null;
+                try { if (File.Exists(ready)) written = UpdatePaths.ReadSmall(ready).Trim(); }
+                catch (IOException) { }
+                if (written == job.Nonce)
                 {
                     File.WriteAllText(Path.Combine(jobDir, "success"), manifest.version);
                     UpdatePaths.Log("SUCCESS " + manifest.version);
