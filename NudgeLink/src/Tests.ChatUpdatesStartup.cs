@@ -14,7 +14,7 @@ namespace NudgeLink {
   /// <summary>
   /// A fresh folder under the temp path; each group deletes its own.
   /// </summary>
-  static string Temp(){ string d=Path.Combine(Path.GetTempPath(),"NudgeLink-jobs-"+Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
+  static string Temp(){ string d=Path.Combine(Path.GetTempPath(),"NudgeLink-tests-"+Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
   static void ChatAndFiles(){
    string t=Temp(),root=Path.Combine(t,"attachments"),received=Path.Combine(root,"received"),file=Path.Combine(t,"Σχέδιο.bin");
    // 20000 bytes span three 8192-byte chunks, so chunk order and the last short chunk count.
