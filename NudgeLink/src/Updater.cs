@@ -31,14 +31,14 @@ namespace NudgeLink {
    if(!File.Exists(path)||new FileInfo(path).Length>4096) return;
    string url=File.ReadAllText(path).Trim();
    // Https throws on a rejected address, so the setting is saved only after the address passes.
-   NudgeLink.UpdateContract.Https(url);
+   UpdateContract.Https(url);
    settings.UpdateManifestUrl=url;
    settings.Save(AppSettings.DefaultPath);
-  }catch(Exception ex){NudgeLink.UpdatePaths.Log("Update source not imported: "+ex.Message);}
+  }catch(Exception ex){UpdatePaths.Log("Update source not imported: "+ex.Message);}
  }
 
  static HttpWebResponse Open(string url,CancellationToken cancel){
-  NudgeLink.UpdateContract.Https(url);
+  UpdateContract.Https(url);
   // OR-ing keeps the protocols already enabled and adds TLS 1.2, which .NET Framework 4.5 does not
   // enable by default.
   ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;
@@ -65,15 +65,15 @@ namespace NudgeLink {
  /// Re-reads the manifest and candidate from disk and verifies them again before the helper starts.
  /// </summary>
  public static void Launch(string directory){
-  NudgeLink.UpdatePaths.ValidateJobDirectory(directory);
-  var m=NudgeLink.UpdateContract.Parse(NudgeLink.UpdatePaths.ReadSmall(Path.Combine(directory,"manifest.json")));
-  NudgeLink.UpdateContract.VerifyFile(m,Path.Combine(directory,"candidate.exe"));
+  UpdatePaths.ValidateJobDirectory(directory);
+  var m=UpdateContract.Parse(UpdatePaths.ReadSmall(Path.Combine(directory,"manifest.json")));
+  UpdateContract.VerifyFile(m,Path.Combine(directory,"candidate.exe"));
   // Equal or older versions are refused, so this never reinstalls or downgrades.
-  if(new Version(m.version)<=NudgeLink.UpdateContract.Current)throw new InvalidDataException("Η έκδοση δεν είναι νεότερη.");
+  if(new Version(m.version)<=UpdateContract.Current)throw new InvalidDataException("Η έκδοση δεν είναι νεότερη.");
   using(var current=Process.GetCurrentProcess()){
    // A process id can be reused after exit. Pairing it with the start time in UTC ticks identifies
    // this exact process.
-   var job=new NudgeLink.UpdateJob{Target=Application.ExecutablePath,Nonce=Guid.NewGuid().ToString("N"),ParentId=current.Id,ParentStartTicks=current.StartTime.ToUniversalTime().Ticks};
+   var job=new UpdateJob{Target=Application.ExecutablePath,Nonce=Guid.NewGuid().ToString("N"),ParentId=current.Id,ParentStartTicks=current.StartTime.ToUniversalTime().Ticks};
    File.WriteAllText(Path.Combine(directory,"job.json"),new JavaScriptSerializer().Serialize(job),new UTF8Encoding(false));
   }
   string updater=Path.Combine(directory,"NudgeLink.Updater.exe");
@@ -87,25 +87,25 @@ namespace NudgeLink {
  /// Writes "ready" only when the nonce matches job.json and the job's target is this executable,
  /// comparing full paths case-insensitively.
  /// </summary>
- public static void Ready(string directory,string nonce){directory=NudgeLink.UpdatePaths.ValidateJobDirectory(directory);var job=new JavaScriptSerializer().Deserialize<NudgeLink.UpdateJob>(NudgeLink.UpdatePaths.ReadSmall(Path.Combine(directory,"job.json")));if(job.Nonce!=nonce||!String.Equals(Path.GetFullPath(job.Target),Path.GetFullPath(Application.ExecutablePath),StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Μη έγκυρη επιβεβαίωση ενημέρωσης.");File.WriteAllText(Path.Combine(directory,"ready"),nonce,Encoding.UTF8);}
- public static Task<NudgeLink.UpdateManifest> Check(string url,CancellationToken cancel){
-  return Task.Run<NudgeLink.UpdateManifest>(()=>{
-   NudgeLink.UpdateContract.Https(url);
+ public static void Ready(string directory,string nonce){directory=UpdatePaths.ValidateJobDirectory(directory);var job=new JavaScriptSerializer().Deserialize<UpdateJob>(UpdatePaths.ReadSmall(Path.Combine(directory,"job.json")));if(job.Nonce!=nonce||!String.Equals(Path.GetFullPath(job.Target),Path.GetFullPath(Application.ExecutablePath),StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Μη έγκυρη επιβεβαίωση ενημέρωσης.");File.WriteAllText(Path.Combine(directory,"ready"),nonce,Encoding.UTF8);}
+ public static Task<UpdateManifest> Check(string url,CancellationToken cancel){
+  return Task.Run<UpdateManifest>(()=>{
+   UpdateContract.Https(url);
    using(var response=Open(url,cancel))
    using(var stream=response.GetResponseStream())
    using(var target=new MemoryStream()){
     // Manifests are capped at 65536 bytes, the same limit Parse enforces.
     CopyBounded(stream,target,65536,cancel,null);
     // Parse verifies the signature, so Check never returns an unsigned manifest.
-    return NudgeLink.UpdateContract.Parse(Encoding.UTF8.GetString(target.ToArray()));
+    return UpdateContract.Parse(Encoding.UTF8.GetString(target.ToArray()));
    }
   },cancel);
  }
- public static async Task<string> Download(NudgeLink.UpdateManifest manifest,IProgress<int> progress,CancellationToken cancel){
+ public static async Task<string> Download(UpdateManifest manifest,IProgress<int> progress,CancellationToken cancel){
   // Verifies before anything is created on disk.
-  NudgeLink.UpdateContract.Verify(manifest);
+  UpdateContract.Verify(manifest);
   // A new GUID-named child of Root is the only shape ValidateJobDirectory accepts.
-  string directory=Path.Combine(NudgeLink.UpdatePaths.Root,Guid.NewGuid().ToString("N"));Directory.CreateDirectory(directory);
+  string directory=Path.Combine(UpdatePaths.Root,Guid.NewGuid().ToString("N"));Directory.CreateDirectory(directory);
   try{
    return await Task.Run<string>(()=>{
     string path=Path.Combine(directory,"candidate.exe");
@@ -122,7 +122,7 @@ namespace NudgeLink {
       file.Flush(true);
      }
     }
-    NudgeLink.UpdateContract.VerifyFile(manifest,path);
+    UpdateContract.VerifyFile(manifest,path);
     // Written only after the file matches the manifest. Launch reads this copy back.
     File.WriteAllText(Path.Combine(directory,"manifest.json"),new JavaScriptSerializer().Serialize(manifest),new UTF8Encoding(false));
     return directory;
@@ -131,13 +131,13 @@ namespace NudgeLink {
  }
 }
 
-internal class UpdateWindow:NudgeLink.Frame{
+internal class UpdateWindow:Frame{
  readonly Func<string,bool> save;readonly Func<bool> canInstall;readonly Action<string> install;readonly TextBox address;readonly NLButton check;readonly NLButton apply;readonly Label state;
- NudgeLink.UpdateManifest available;bool working;readonly CancellationTokenSource cancel=new CancellationTokenSource();
- public UpdateWindow(AppSettings settings,Func<string,bool> save,Func<bool> canInstall,Action<string> install,NudgeLink.UpdateManifest known=null){
+ UpdateManifest available;bool working;readonly CancellationTokenSource cancel=new CancellationTokenSource();
+ public UpdateWindow(AppSettings settings,Func<string,bool> save,Func<bool> canInstall,Action<string> install,UpdateManifest known=null){
   this.save=save;this.canInstall=canInstall;this.install=install;available=known;ClientSize=new Size(500,350);Caption(false);
   Controls.Add(Theme.Label("Ενημερώσεις",20,53,460,30,15,true));
-  Controls.Add(Theme.Label("Εγκατεστημένη έκδοση: "+NudgeLink.UpdateContract.Current.ToString(3),20,94,460,24,10,false));
+  Controls.Add(Theme.Label("Εγκατεστημένη έκδοση: "+UpdateContract.Current.ToString(3),20,94,460,24,10,false));
   Controls.Add(Theme.Label("Διεύθυνση ενημερώσεων (HTTPS)",20,134,460,22,9,false));
   address=Theme.Input(settings.UpdateManifestUrl??String.Empty,20,163,460,2048);address.AccessibleName="Διεύθυνση ενημερώσεων";Controls.Add(address);
   var explain=Theme.Label("Αυτόματος έλεγχος στην εκκίνηση. Η εγκατάσταση γίνεται με κλικ.",20,202,460,34,9,false);explain.ForeColor=Theme.Muted;Controls.Add(explain);
@@ -154,12 +154,12 @@ internal class UpdateWindow:NudgeLink.Frame{
  async Task Check(){
   string value=address.Text.Trim();
   if(String.IsNullOrEmpty(value)||!save(value)) return;
-  NudgeLink.UpdateManifest result;
-  try{result=await NudgeLink.UpdateClient.Check(value,cancel.Token);}catch(Exception ex){state.Text=ex.Message;return;}
+  UpdateManifest result;
+  try{result=await UpdateClient.Check(value,cancel.Token);}catch(Exception ex){state.Text=ex.Message;return;}
   // The window may have closed, or the address changed, during the await.
-  if(IsDisposed||address.Text.Trim()!=value||result.version==NudgeLink.UpdateContract.Current.ToString(3))return;
+  if(IsDisposed||address.Text.Trim()!=value||result.version==UpdateContract.Current.ToString(3))return;
   // An update is offered only if it is strictly newer than the installed version.
-  if(new Version(result.version)<=NudgeLink.UpdateContract.Current)return;
+  if(new Version(result.version)<=UpdateContract.Current)return;
   available=result;state.Text="Διαθέσιμη έκδοση "+available.version;apply.Enabled=canInstall();
  }
  async Task Apply(){
@@ -168,7 +168,7 @@ internal class UpdateWindow:NudgeLink.Frame{
   if(working)return;working=true;apply.Enabled=false;check.Enabled=false;address.Enabled=false;
   // install gets the job directory: it checks that nothing is pending, and only then Launch
   // verifies the candidate again and starts the helper, once.
-  try{string directory=await NudgeLink.UpdateClient.Download(available,new Progress<int>(ShowProgress),cancel.Token);install(directory);}
+  try{string directory=await UpdateClient.Download(available,new Progress<int>(ShowProgress),cancel.Token);install(directory);}
   catch(Exception ex){state.Text=ex.Message;}
   finally{working=false;check.Enabled=true;address.Enabled=true;apply.Enabled=available!=null&&canInstall();}
  }
