@@ -739,7 +739,7 @@ namespace NudgeLink
                     ? "Δοκιμαστικό nudge" : message.Text
             }, null, false);
             try { popup.ShowDialog(this); }
-            finally { if (popup != null) ((IDisposable)popup).Dispose(); }
+            finally { if (popup != null) popup.Dispose(); }
         }
 
         void ShowNextPopup()
@@ -833,7 +833,7 @@ namespace NudgeLink
                             devices.SelectedIndex = i;
                     }
                     // Not awaited, because WndProc has to return; the send finishes on its own.
-                    var task = SendTo(target, shortcut.Text, true);
+                    SendTo(target, shortcut.Text, true);
                 }
                 return;
             }
@@ -1097,10 +1097,9 @@ namespace NudgeLink
         void OpenChatMenu()
         {
             if (chatMenu == null) chatMenu = new DarkMenu();
-            ContextMenuStrip menu = chatMenu;
-            menu.Items.Clear();
-            menu.Items.Add("Demo συνομιλίας · χωρίς LAN", null, delegate { StartDemoChat(); });
-            menu.Items.Add(new ToolStripSeparator());
+            chatMenu.Items.Clear();
+            chatMenu.Items.Add("Demo συνομιλίας · χωρίς LAN", null, delegate { StartDemoChat(); });
+            chatMenu.Items.Add(new ToolStripSeparator());
             // Online peers come first, then peers known only from history, each listed once.
             string[] ids = (node == null ? new Peer[0] : node.Peers()).Select(delegate(Peer p) { return p.Id; })
                 .Concat(chatStore == null ? new string[0] : chatStore.All().Select(delegate(ChatMessage m) { return m.PeerId; }))
@@ -1110,13 +1109,13 @@ namespace NudgeLink
                 string id = peerId;
                 int unread = chatStore.Unread(id);
                 Peer p = ChatPeer(id);
-                menu.Items.Add(ChatName(id)
+                chatMenu.Items.Add(ChatName(id)
                     + (p == null ? " · Offline" : string.Empty)
                     + (unread > 0 ? " (" + unread + ")" : string.Empty),
                     null, delegate { OpenChat(id, ChatName(id)); });
             }
-            if (ids.Length == 0) menu.Items.Add("Δεν υπάρχουν συνομιλίες").Enabled = false;
-            menu.Show(chatButton, new Point(0, chatButton.Height));
+            if (ids.Length == 0) chatMenu.Items.Add("Δεν υπάρχουν συνομιλίες").Enabled = false;
+            chatMenu.Show(chatButton, new Point(0, chatButton.Height));
         }
 
         void OpenChat(string id, string peerName)

@@ -38,7 +38,7 @@ namespace NudgeLink {
    // sender waits 5 s; like Windows' provider it is made here, before any connection is handled.
    rsa.ToXmlString(false);Task.Run(ReceiveDiscovery);Task.Run(Accept);
    // First run after 100 ms, then every 4 s. Errors are swallowed so the timer keeps running.
-   timer=new Timer(A=>{try{if(!stopped){if(announce)Announce();Expire();}}catch(Exception){}},null,100,4000);
+   timer=new Timer(_=>{try{if(!stopped){if(announce)Announce();Expire();}}catch(Exception){}},null,100,4000);
  }
   public int UdpPort{get{return ((IPEndPoint)udp.Client.LocalEndPoint).Port;}}public int TcpPort{get{return ((IPEndPoint)tcp.LocalEndpoint).Port;}}
   /// <summary>
