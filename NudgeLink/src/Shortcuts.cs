@@ -31,10 +31,10 @@ namespace NudgeLink {
             if (string.IsNullOrWhiteSpace(Text) || Text.Length > 300) throw new ArgumentException("Γράψε μήνυμα έως 300 χαρακτήρες.");
             if (Modifiers < 0 || Modifiers > 7) throw new ArgumentException("Μη έγκυρος συνδυασμός.");
             if ((Keys)Key == Keys.F12) throw new ArgumentException("Το F12 δεσμεύεται από τα Windows. Διάλεξε π.χ. Ctrl+Alt+F11.");
-            // F1–F11 are allowed with any modifiers, even none. A–Z (65–90) and 0–9 (48–57) need
+            // F1–F11 are allowed with any modifiers, even none. A–Z and 0–9 need
             // Ctrl or Alt, since Shift alone is not enough.
             bool functionKey = Key >= (int)Keys.F1 && Key <= (int)Keys.F11;
-            bool standard = (Key >= 65 && Key <= 90) || (Key >= 48 && Key <= 57);
+            bool standard = (Key >= (int)Keys.A && Key <= (int)Keys.Z) || (Key >= (int)Keys.D0 && Key <= (int)Keys.D9);
             if (!functionKey && (!standard || (Modifiers & 3) == 0)) throw new ArgumentException("Χρησιμοποίησε F1–F11 ή γράμμα/αριθμό με Ctrl ή Alt.");
         }
     }

@@ -49,11 +49,11 @@ namespace NudgeLink {
     Assert(Until(()=>sender.GetDelivery(delivery.MessageId).State=="read"),"read receipt"); Assert(readCount==1,"one read event"); Pass("Explicit read acknowledgement returns to sender with timestamp");
     // A second Acknowledge must not raise another read event, so readCount stays 1.
     receiver.Acknowledge(incoming); Assert(readCount==1,"duplicate receipt idempotent"); Pass("Repeated read acknowledgement is idempotent");
-    var receiver_peer=new Peer{Id=sender.Id,Name=sender.Name,Address=IPAddress.Loopback,Port=sender.TcpPort};
+    var senderPeer=new Peer{Id=sender.Id,Name=sender.Name,Address=IPAddress.Loopback,Port=sender.TcpPort};
     // Both receipts below carry one wrong part, either the token or the sender ID. Each must be
     // refused, and readCount must stay 1.
-    Throws<IOException>(()=>Node.Exchange(receiver_peer,new Packet{kind="read",id=receiver.Id,messageId=delivery.MessageId,receiptToken=Wire.Token()}),"forged token");
-    Throws<IOException>(()=>Node.Exchange(receiver_peer,new Packet{kind="read",id=Guid.NewGuid().ToString(),messageId=delivery.MessageId,receiptToken=delivery.Token}),"wrong peer");
+    Throws<IOException>(()=>Node.Exchange(senderPeer,new Packet{kind="read",id=receiver.Id,messageId=delivery.MessageId,receiptToken=Wire.Token()}),"forged token");
+    Throws<IOException>(()=>Node.Exchange(senderPeer,new Packet{kind="read",id=Guid.NewGuid().ToString(),messageId=delivery.MessageId,receiptToken=delivery.Token}),"wrong peer");
     Assert(readCount==1,"forged receipt ignored"); Pass("Unknown receipt token and wrong recipient identity rejected");
     // Resends under an existing message ID. The receiver must not raise Incoming a second time.
     Node.Exchange(peer,new Packet{kind="nudge",id=sender.Id,name=sender.Name,text="duplicate",port=sender.TcpPort,messageId=delivery.MessageId,receiptToken=delivery.Token});
@@ -94,14 +94,14 @@ namespace NudgeLink {
    string folder=Path.Combine(Path.GetTempPath(),"NudgeLink-tests-"+Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder); string file=Path.Combine(folder,"settings.json");
    try{
     var settings=new AppSettings{Name="Δοκιμαστής",Shortcuts=new List<ShortcutSpec>{new ShortcutSpec{PeerId=Guid.NewGuid().ToString(),PeerName="Αποθήκη",Text="Παραγγελίες στο ασανσέρ"}}};
-    // A shortcut saved without a Key comes back as 0x7A, the Windows virtual-key code for F11.
-    settings.Save(file); AppSettings loaded=AppSettings.Load(file); Assert(loaded.DeviceId==settings.DeviceId && loaded.Shortcuts[0].Text==settings.Shortcuts[0].Text && loaded.Shortcuts[0].Key==0x7A,"settings reload");
+    // A shortcut saved without a Key comes back as F11.
+    settings.Save(file); AppSettings loaded=AppSettings.Load(file); Assert(loaded.DeviceId==settings.DeviceId && loaded.Shortcuts[0].Text==settings.Shortcuts[0].Text && loaded.Shortcuts[0].Key==(int)Keys.F11,"settings reload");
     // Saving again must replace the file and leave no .tmp file behind.
     loaded.Name="Νέο όνομα"; loaded.Save(file); Assert(AppSettings.Load(file).Name=="Νέο όνομα","atomic replace"); Assert(Directory.GetFiles(folder,"*.tmp").Length==0,"no temp");
     Pass("Atomic settings save, overwrite and reload preserve name, device ID and shortcuts");
-    var invalid=loaded.Shortcuts[0].Copy(); invalid.Key=0x7B; Throws<ArgumentException>(()=>invalid.Validate(),"reserved F12");
-    // 0x41 is the A key. Without modifiers it would capture ordinary typing.
-    invalid.Key=0x41; invalid.Modifiers=0; Throws<ArgumentException>(()=>invalid.Validate(),"typing hijack");
+    var invalid=loaded.Shortcuts[0].Copy(); invalid.Key=(int)Keys.F12; Throws<ArgumentException>(()=>invalid.Validate(),"reserved F12");
+    // The A key without modifiers would capture ordinary typing.
+    invalid.Key=(int)Keys.A; invalid.Modifiers=0; Throws<ArgumentException>(()=>invalid.Validate(),"typing hijack");
     Pass("Reserved F12 and unmodified character shortcuts rejected");
     loaded.Shortcuts.Add(loaded.Shortcuts[0].Copy()); Throws<ArgumentException>(()=>loaded.Validate(),"duplicate shortcut");
     Pass("Duplicate shortcut definitions rejected");
@@ -113,7 +113,7 @@ namespace NudgeLink {
     ShortcutSpec available=null;
     // Tries F6 to F11 with Ctrl+Alt+Shift (7), skipping any combination already held by another
     // program.
-    for(int key=0x75; key<=0x7A; key++){
+    for(int key=(int)Keys.F6; key<=(int)Keys.F11; key++){
      ShortcutSpec candidate=new ShortcutSpec{Key=key,Modifiers=7,PeerId=Guid.NewGuid().ToString(),PeerName="Test",Text="Test"};
      try{ manager.Apply(new[]{candidate}); available=candidate; break; }catch(InvalidOperationException){}
     }
@@ -121,7 +121,7 @@ namespace NudgeLink {
     // A failed Apply must leave the competitor empty and the manager unchanged.
     Throws<InvalidOperationException>(()=>competitor.Apply(new[]{available}),"global conflict"); Assert(competitor.Count==0 && manager.Count==1,"conflict atomicity"); Pass("Real Windows global hotkey registration and conflict detection (MOD_NOREPEAT)");
     // Uses F10 if the first key was F11, otherwise F11. The new Id makes it a separate shortcut.
-    ShortcutSpec replacement=available.Copy(); replacement.Id=Guid.NewGuid().ToString(); replacement.Key=available.Key==0x7A?0x79:0x7A;
+    ShortcutSpec replacement=available.Copy(); replacement.Id=Guid.NewGuid().ToString(); replacement.Key=available.Key==(int)Keys.F11?(int)Keys.F10:(int)Keys.F11;
     bool replacementWasRegistered=false; try{ competitor.Apply(new[]{replacement}); replacementWasRegistered=true; }catch(InvalidOperationException){}
     // The competitor holds the replacement, so the manager's Apply fails and must keep the old key
     // registered.
